@@ -291,6 +291,7 @@ namespace MonitorPC {
             try {
                 if (string.IsNullOrEmpty(CodigoInstalacao)) CodigoInstalacao = ConfigAgente.CodigoDoArquivo();
                 if (!Program.IsAdmin) {
+                    if (!silencioso && !PrepararInstalacao()) return;
                     ReexecutarComoAdmin("--instalar" + (silencioso ? " --silencioso" : string.Empty) +
                         (string.IsNullOrEmpty(CodigoInstalacao) ? string.Empty : " --codigo=" + CodigoInstalacao));
                     return;

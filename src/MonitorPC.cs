@@ -538,6 +538,7 @@ namespace MonitorPC
             menu.Items.Add("Abrir painel", null, delegate (object s, EventArgs e) { AbrirNavegador(Port); });
             menu.Items.Add("Copiar endereço do painel", null, delegate (object s, EventArgs e) { try { Clipboard.SetText("http://127.0.0.1:" + Port + "/"); } catch { } });
             menu.Items.Add("Situacao do suporte remoto", null, delegate (object s, EventArgs e) { MessageBox.Show(Agente.Descricao() + (Remoto.Ativo ? "\r\nSessao remota ATIVA (" + Remoto.Modo + ") com " + Remoto.Tecnico + "." : string.Empty), Nome, MessageBoxButtons.OK, MessageBoxIcon.Information); });
+            menu.Items.Add("Configurar suporte remoto", null, delegate (object s, EventArgs e) { JanelaAgente.Abrir(); });
             menu.Items.Add("Encerrar sessao remota agora", null, delegate (object s, EventArgs e) { Remoto.Parar("Sessao encerrada pelo usuario do computador."); });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("Abrir pasta de dados", null, delegate (object s, EventArgs e) { try { Process.Start("explorer.exe", "\"" + PastaDados + "\""); } catch { } });

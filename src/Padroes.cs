@@ -342,8 +342,7 @@ namespace MonitorPC
                 if (Deelevar.Elevado())
                 {
                     string so, se;
-                    Deelevar.Rodar("start \"\" \"" + alvo + "\"", 15000, out so, out se);
-                    return true;
+                    return Deelevar.Rodar("start \"\" \"" + alvo + "\"", 15000, out so, out se) >= 0;
                 }
                 Process.Start(new ProcessStartInfo(alvo) { UseShellExecute = true });
                 return true;
