@@ -61,6 +61,7 @@ namespace MonitorPC {
         /// <summary>Caminho deste executavel, seja ele o do instalado ou o aberto direto.</summary>
         public static string ExeAtual {
             get {
+                if (Type.GetType("Mono.Runtime") != null) return Assembly.GetExecutingAssembly().Location;   // no Mono o processo e o proprio mono
                 try { return Process.GetCurrentProcess().MainModule.FileName; }
                 catch { return Assembly.GetExecutingAssembly().Location; }
             }
