@@ -10,6 +10,7 @@ namespace MonitorPC
     internal class ServicoGuardiao : ServiceBase
     {
         Timer _timer;
+        static Process _filho;
 
         public ServicoGuardiao()
         {
@@ -32,10 +33,10 @@ namespace MonitorPC
             try
             {
                 Process[] ps = Process.GetProcessesByName(Gerenciado.NomeProcesso);
-                bool rodando = ps.Length > 0;
+                bool rodando = ps.Length > 0 || (_filho != null && !_filho.HasExited);
                 foreach (Process p in ps) p.Dispose();
                 if (rodando || !File.Exists(Gerenciado.ExeInstalado)) return;
-                Process.Start(new ProcessStartInfo(Gerenciado.ExeInstalado) { UseShellExecute = false, WorkingDirectory = Gerenciado.PastaInstal });
+                _filho = Process.Start(new ProcessStartInfo(Gerenciado.ExeInstalado) { UseShellExecute = false, WorkingDirectory = Gerenciado.PastaInstal });
             }
             catch { }
         }
