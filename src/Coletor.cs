@@ -71,7 +71,7 @@ namespace MonitorPC
                         if (hw.HardwareType == HardwareType.Cpu)
                         {
                             if (!cpu.HasValue || v.Value > cpu.Value) cpu = v;
-                            if (n.Contains("package") || n.Contains("tctl") || n.Contains("tdie")) cpuPacote = v;
+                            if (n.Contains("package") || n.Contains("pkg") || n.Contains("tctl") || n.Contains("tdie")) cpuPacote = v;
                         }
                         else if (hw.HardwareType == HardwareType.GpuNvidia || hw.HardwareType == HardwareType.GpuAmd || hw.HardwareType == HardwareType.GpuIntel)
                         {
@@ -340,7 +340,7 @@ namespace MonitorPC
                                 grupos[chave] = g;
                             }
                             g.Qtd++;
-                            if (e.TimeGenerated >= g.Ultimo)
+                            if (e.TimeGenerated > g.Ultimo)
                             {
                                 g.Ultimo = e.TimeGenerated;
                                 string msg = e.Message ?? string.Empty;
