@@ -30,10 +30,11 @@ namespace MonitorPC
                 using (Process p = Process.Start(si))
                 {
                     if (p == null) { erro = "nao iniciou"; return -1; }
-                    saida = p.StandardOutput.ReadToEnd();
-                    erro = p.StandardError.ReadToEnd();
-                    if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } erro = "tempo esgotado"; }
-                    return p.HasExited ? p.ExitCode : -1;
+                    System.Threading.Tasks.Task<string> so = p.StandardOutput.ReadToEndAsync(), se = p.StandardError.ReadToEndAsync();
+                    if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } erro = "tempo esgotado"; return -1; }
+                    saida = so.Result;
+                    erro = se.Result;
+                    return p.ExitCode;
                 }
             }
             catch (Exception ex)
