@@ -115,7 +115,8 @@ namespace PCVitalis.Tests
             Assert.Contains("LeitorPcv.pdf", progIds);
             Assert.Contains("OutroPdf.Doc", progIds);
 
-            Ambiente.Ferramenta("/api/padroes/definir", "{\"id\":\"pdf\",\"progId\":\"LeitorPcv.pdf\"}");
+            r = Ambiente.Resultado(Ambiente.Ferramenta("/api/padroes/definir", "{\"id\":\"pdf\",\"progId\":\"LeitorPcv.pdf\"}"));
+            Assert.True(Js.B(r, "ok") && Js.B(r, "aplicado"), Js.S(r, "resumo"));
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\.pdf"))
                 Assert.Equal("LeitorPcv.pdf", k.GetValue(""));
 
