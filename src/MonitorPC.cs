@@ -450,6 +450,7 @@ namespace MonitorPC
 
         public static void Balao(string titulo, string texto)
         {
+            if (Remoto.UI != null && Remoto.UI.InvokeRequired) { try { Remoto.UI.BeginInvoke((MethodInvoker)delegate { Balao(titulo, texto); }); } catch { } return; }
             try { if (_tray != null && _tray.Visible) _tray.ShowBalloonTip(6000, titulo, texto, ToolTipIcon.Info); } catch { }
         }
 

@@ -10,13 +10,13 @@ namespace MonitorPC
         public static volatile bool Ativo;
         public static volatile string Modo = string.Empty;
         public static volatile string Tecnico = string.Empty;
-        static Control _ui;
+        public static Control UI;
 
         /// <summary>Na thread da tela: um controle oculto com handle, para perguntar a partir de outras threads.</summary>
         public static void PrepararUI()
         {
-            _ui = new Control();
-            IntPtr h = _ui.Handle;
+            UI = new Control();
+            IntPtr h = UI.Handle;
         }
 
         /// <summary>Pede a sessão; null quando começou, senão o motivo da recusa.</summary>
@@ -36,7 +36,7 @@ namespace MonitorPC
                     Program.Nome, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
             };
             bool sim;
-            try { sim = _ui != null && _ui.IsHandleCreated ? (bool)_ui.Invoke(perguntar) : perguntar(); }
+            try { sim = UI != null && UI.IsHandleCreated ? (bool)UI.Invoke(perguntar) : perguntar(); }
             catch { sim = false; }
             if (!sim) return "O usuario do computador nao autorizou o acesso.";
             Comecar(tecnico, "supervisionado");
