@@ -42,11 +42,12 @@ namespace MonitorPC
             return "Suporte remoto sem conexao com " + c.Servidor + (string.IsNullOrEmpty(_erro) ? "." : ": " + _erro);
         }
 
-        /// <summary>Grava a configuração nova; servidor ou chave diferentes pedem um novo registro.</summary>
+        /// <summary>Grava a configuração nova; servidor, chave, nome, grupo ou o modo sem supervisao diferentes pedem um novo registro.</summary>
         public static void Reconfigurar(ConfigAgente cfg)
         {
             ConfigAgente ant = Cfg;
-            if (ant == null || ant.Servidor != cfg.Servidor || ant.Chave != cfg.Chave)
+            if (ant == null || ant.Servidor != cfg.Servidor || ant.Chave != cfg.Chave || ant.Nome != cfg.Nome ||
+                ant.Grupo != cfg.Grupo || ant.PermitirNaoSupervisionado != cfg.PermitirNaoSupervisionado)
             {
                 cfg.Token = string.Empty;
                 _conectado = false;
@@ -111,7 +112,7 @@ namespace MonitorPC
             if (tipo == "sessao")
             {
                 string recusa = Remoto.Pedir(Js.S(c, "tecnico"));
-                return Jw.Obj(Jw.PB("ok", recusa == null), Jw.PS("erro", recusa), Jw.PS("modo", Remoto.Modo));
+                return Jw.Obj(Jw.PB("ok", recusa == null), Jw.PS("erro", recusa), recusa == null ? Jw.PS("modo", Remoto.Modo) : null);
             }
             if (!Remoto.Ativo) return Jw.Obj(Jw.PB("ok", false), Jw.PS("erro", "Sem sessao remota autorizada nesta maquina."));
             switch (tipo)

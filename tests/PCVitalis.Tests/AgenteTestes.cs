@@ -6,7 +6,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Comum;
 using MonitorPC;
 using Xunit;
@@ -130,6 +132,34 @@ namespace PCVitalis.Tests
             Assert.True(Js.B(r[4], "ok"));
             Assert.Contains("Sem sessao remota", Js.S(r[5], "erro"));
             Assert.False(Remoto.Ativo);
+
+            // com supervisao, quem esta no computador fecha a pergunta: a recusa nao traz modo
+            ConfigAgente c = ConfigAgente.Carregar();
+            c.PermitirNaoSupervisionado = false;
+            Agente.Reconfigurar(c);
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                Ambiente.Esperar(() => Application.OpenForms.Count > 0, 25);
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Invoke((MethodInvoker)f.Close);
+            });
+            try
+            {
+                r = s.Comandos(Sessao);
+                Assert.Equal("O usuario do computador nao autorizou o acesso.", Js.S(r[0], "erro"));
+                Assert.False(((IDictionary<string, object>)r[0]).ContainsKey("modo"));
+                Assert.False(Remoto.Ativo);
+            }
+            finally { SuporteStandIn.Apontar(s.Servidor); }
+        }
+
+        [Fact]
+        public void Nome_novo_salvo_registra_de_novo_e_o_tecnico_ve()
+        {
+            s.Conectar();
+            ConfigAgente c = ConfigAgente.Carregar();
+            c.Nome = "PC-Renomeado";
+            Agente.Reconfigurar(c);
+            Assert.True(Ambiente.Esperar(() => Encoding.UTF8.GetString(s.Tec("/tecnico/agentes", null)).Contains("\"nome\":\"PC-Renomeado\""), 20));
         }
 
         [Fact]
