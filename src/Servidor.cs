@@ -60,8 +60,11 @@ namespace MonitorPC
             {
                 string corpo;
                 using (StreamReader r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) corpo = r.ReadToEnd();
-                int status;
-                string resp = Rotear(ctx.Request.HttpMethod, ctx.Request.RawUrl, corpo, out status);
+                int status = 403;
+                string origem = ctx.Request.Headers["Origin"];
+                string resp = origem != null && !_ouvinte.Prefixes.Contains(origem + "/")
+                    ? Erro("Pedido de outra origem recusado.")
+                    : Rotear(ctx.Request.HttpMethod, ctx.Request.RawUrl, corpo, out status);
                 byte[] b = Encoding.UTF8.GetBytes(resp);
                 ctx.Response.StatusCode = status;
                 ctx.Response.ContentType = resp.StartsWith("<") ? "text/html; charset=utf-8" : "application/json; charset=utf-8";

@@ -40,6 +40,14 @@ namespace PCVitalis.Tests
                     Assert.Contains("\"modo\":\"dual\"", estado);
                     Assert.Contains("\"estresse\":", estado);
                     Assert.Contains("\"remoto\":{\"ativo\":false", estado);
+
+                    string gpu = "{\"tipo\":\"gpu\",\"segundos\":10}";
+                    w.Headers["Origin"] = "http://exemplo.com";
+                    WebException e = Assert.Throws<WebException>(() => w.UploadString(baseUrl + "/api/estresse/iniciar", gpu));
+                    Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)e.Response).StatusCode);
+                    w.Headers["Origin"] = baseUrl;
+                    Assert.Contains("\"estresse\":null", w.DownloadString(baseUrl + "/api/estresse"));
+                    Assert.Contains("\"ok\":true", w.UploadString(baseUrl + "/api/estresse/iniciar", gpu));
                 }
             }
             finally { try { p.Kill(); } catch { } }
