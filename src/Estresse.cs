@@ -15,6 +15,7 @@ namespace MonitorPC
     {
         static readonly object _trava = new object();
         static volatile bool _rodando;
+        static volatile int _geracao;   // cada teste tem a sua: um trabalho de teste anterior não segue no novo
         public static volatile string Tipo;
         public static DateTime Inicio, Fim;
         public static volatile string Mensagem = "";
@@ -44,6 +45,7 @@ namespace MonitorPC
                 Threads = 0;
                 _threads = new List<Thread>();
                 _rodando = true;
+                int g = ++_geracao;
 
                 if (tipo == "cpu")
                 {
@@ -52,7 +54,7 @@ namespace MonitorPC
                     Threads = qtd;
                     for (int i = 0; i < qtd; i++)
                     {
-                        var t = new Thread(TrabalhoCpu);
+                        var t = new Thread(delegate () { TrabalhoCpu(g); });
                         t.IsBackground = true;
                         t.Priority = ThreadPriority.Normal;
                         t.Start();
@@ -62,7 +64,7 @@ namespace MonitorPC
                 }
                 else if (tipo == "memoria")
                 {
-                    var t = new Thread(TrabalhoMemoria);
+                    var t = new Thread(delegate (object i) { TrabalhoMemoria(i, g); });
                     t.IsBackground = true;
                     t.Start(intensidade);
                     _threads.Add(t);
@@ -74,7 +76,7 @@ namespace MonitorPC
                     // O teste da placa roda no NAVEGADOR, com WebGL, para usar a GPU de
                     // verdade. O agente não tem como mandar a GPU trabalhar daqui.
                     Mensagem = "Carga aplicada pelo navegador. Mantenha esta janela visível.";
-                    var t = new Thread(TrabalhoRelogio);
+                    var t = new Thread(delegate () { TrabalhoRelogio(g); });
                     t.IsBackground = true;
                     t.Start();
                     _threads.Add(t);
@@ -127,18 +129,18 @@ namespace MonitorPC
         }
 
         // Carga de GPU: nada para o processador fazer além de esperar o tempo acabar.
-        static void TrabalhoRelogio()
+        static void TrabalhoRelogio(int g)
         {
-            while (_rodando && DateTime.Now < Fim)
+            while (_rodando && g == _geracao && DateTime.Now < Fim)
                 Thread.Sleep(200);
-            Parar("Tempo do teste concluído.");
+            lock (_trava) if (g == _geracao) Parar("Tempo do teste concluído.");
         }
 
         // Uma carga decente: operações de ponto flutuante sem parar
-        static void TrabalhoCpu()
+        static void TrabalhoCpu(int g)
         {
             double x = 1.0001, y = 3.14159;
-            while (_rodando && DateTime.Now < Fim)
+            while (_rodando && g == _geracao && DateTime.Now < Fim)
             {
                 for (int i = 0; i < 2000000; i++)
                 {
@@ -158,7 +160,7 @@ namespace MonitorPC
         public static long ErrosMemoria, MBAlocados, MBTestados;
         public static int CiclosMemoria;
 
-        static void TrabalhoMemoria(object intensidadeObj)
+        static void TrabalhoMemoria(object intensidadeObj, int g)
         {
             int intensidade = (int)intensidadeObj;
             var blocos = new List<long[]>();
@@ -176,7 +178,7 @@ namespace MonitorPC
                 if (IntPtr.Size == 4 && teto > 1100) teto = 1100;   // limite do processo de 32 bits
                 if (teto < 64) teto = 64;
 
-                while (_rodando && MBAlocados < teto && DateTime.Now < Fim)
+                while (_rodando && g == _geracao && MBAlocados < teto && DateTime.Now < Fim)
                 {
                     try
                     {
@@ -194,15 +196,16 @@ namespace MonitorPC
                 // Padrão inicial, e a cada passada o padrão é invertido — assim até memória
                 // que falha só depois de gravada é pega.
                 long semente = 0x5DEECE66DL;
+                if (g != _geracao) return;
                 foreach (var b in blocos) Gravar(b, semente);
                 Mensagem = "Testando " + MBAlocados + " MB de memória...";
 
-                while (_rodando && DateTime.Now < Fim)
+                while (_rodando && g == _geracao && DateTime.Now < Fim)
                 {
                     long proximo = ~semente;
                     foreach (var b in blocos)
                     {
-                        if (!_rodando || DateTime.Now >= Fim) break;
+                        if (!_rodando || g != _geracao || DateTime.Now >= Fim) break;
                         ErrosMemoria += Conferir(b, semente);
                         Gravar(b, proximo);      // grava o padrão já invertido, fica pronto pra próxima volta
                         MBTestados += 32;
@@ -218,7 +221,7 @@ namespace MonitorPC
                 blocos.Clear();
                 blocos = null;
                 GC.Collect();
-                Parar(MotivoFim == "" ? "Tempo do teste concluído." : MotivoFim);
+                lock (_trava) if (g == _geracao) Parar(MotivoFim == "" ? "Tempo do teste concluído." : MotivoFim);
             }
         }
 

@@ -97,6 +97,14 @@ namespace PCVitalis.Tests
             Estresse.Fim = DateTime.Now.AddSeconds(-1);
             Estresse.VerificarSeguranca(null, null, null);
             Assert.Equal("Tempo do teste concluído.", Js.S(D(Rota("GET", "/api/estresse"), "estresse"), "motivoFim"));
+            Assert.True(Js.B(Rota("POST", "/api/estresse/iniciar", "{\"tipo\":\"gpu\",\"segundos\":60}"), "ok"));
+            System.Threading.Thread.Sleep(500);
+            string testados = Js.S(D(Rota("GET", "/api/estresse"), "estresse"), "mbTestados");
+            System.Threading.Thread.Sleep(1000);
+            IDictionary<string, object> novo = D(Rota("GET", "/api/estresse"), "estresse");
+            Assert.True(Js.B(novo, "ativo"));
+            Assert.Equal(testados, Js.S(novo, "mbTestados"));
+            Rota("POST", "/api/estresse/parar");
 
             string sens = Ambiente.Temp("sens");
             Directory.CreateDirectory(Path.Combine(sens, "thermal_zone0"));
