@@ -31,6 +31,7 @@ namespace MonitorPC
             c.Chave = Gerenciado.ChaveEmbutida ?? string.Empty;
             c.Slug = Gerenciado.SlugEmbutido ?? string.Empty;
             c.Nome = Environment.MachineName;
+            bool lido = true;
             try
             {
                 if (File.Exists(Arquivo))
@@ -47,11 +48,11 @@ namespace MonitorPC
                     c.Token = Js.S(j, "token") ?? c.Token;
                 }
             }
-            catch { }
+            catch { lido = false; }
             if (string.IsNullOrEmpty(c.Id))
             {
                 c.Id = Gerenciado.IdEstavel() ?? Guid.NewGuid().ToString("N").Substring(0, 16);
-                c.Salvar();
+                if (lido) c.Salvar();   // arquivo que nao deu para ler agora fica como esta
             }
             return c;
         }

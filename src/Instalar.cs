@@ -548,18 +548,24 @@ namespace MonitorPC {
                 if (p != null && !p.WaitForExit(timeoutMs)) {
                     try { p.Kill(); } catch { }
                 }
+                if (p != null) p.Dispose();
             } catch { }
         }
 
         /// <summary>Baixa o .exe novo e o executa para se reinstalar em silencio.</summary>
         public static void BaixarEAtualizar(string url) {
             try {
-                string temp = Path.Combine(Path.GetTempPath(), "PCVitalis_novo.exe");
+                string temp = Path.Combine(Path.GetTempPath(), "PCVitalis_novo_" + Guid.NewGuid().ToString("N") + ".exe");
                 string erro;
                 byte[] dados = HttpMini.Post(url, new byte[0], "application/octet-stream", Agente.Cfg.Chave, 120000, out erro);
                 if (dados == null || dados.Length < 100000) return;
                 File.WriteAllBytes(temp, dados);
-                Process.Start(new ProcessStartInfo(temp, "--instalar --silencioso") { UseShellExecute = true, Verb = Program.IsAdmin ? null : "runas" });
+                // aberto so para leitura ate o Windows iniciar: ninguem troca o arquivo depois de conferido
+                using (FileStream f = new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (SHA256 h = SHA256.Create()) {
+                    if (Convert.ToBase64String(h.ComputeHash(f)) != Convert.ToBase64String(h.ComputeHash(dados))) return;
+                    Process.Start(new ProcessStartInfo(temp, "--instalar --silencioso") { UseShellExecute = true, Verb = Program.IsAdmin ? null : "runas" });
+                }
             } catch { }
         }
 

@@ -110,7 +110,13 @@ namespace PCVitalis.Tests
             Assert.False(string.IsNullOrEmpty(token));
             Agente.Iniciar();
             s.Comandos(C("tipo", "fim"));
-            Assert.Equal(token, Js.S(Js.Parse(File.ReadAllText(Path.Combine(Program.PastaDados, "agente.json"))), "token"));
+            string arq = Path.Combine(Program.PastaDados, "agente.json"), inteiro = File.ReadAllText(arq);
+            Assert.Equal(token, Js.S(Js.Parse(inteiro), "token"));
+            string metade = inteiro.Substring(0, inteiro.IndexOf("\"ativo\":t") + 10);
+            File.WriteAllText(arq, metade);
+            ConfigAgente.Carregar();
+            Assert.Equal(metade, File.ReadAllText(arq));
+            File.WriteAllText(arq, inteiro);
             string errado = "127.0.0.1:" + SuporteStandIn.PortaLivre();
             try
             {
@@ -205,19 +211,19 @@ namespace PCVitalis.Tests
         [Fact]
         public void Atualizar_so_grava_o_executavel_novo_quando_o_download_e_grande()
         {
-            string temp = Path.Combine(Path.GetTempPath(), "PCVitalis_novo.exe");
+            Func<string[]> novos = () => Directory.GetFiles(Path.GetTempPath(), "PCVitalis_novo*.exe");
             byte[] grande = Encoding.ASCII.GetBytes(new string('x', 150000));
             s.Tec("/tecnico/arquivo?token=pequeno", new byte[5000]);
             s.Tec("/tecnico/arquivo?token=grande", grande);
             try
             {
-                File.Delete(temp);
+                foreach (string f in novos()) File.Delete(f);
                 s.Comandos(Sessao, C("tipo", "atualizar", "url", "http://" + s.Servidor + "/api/agente/fs/pull?token=pequeno"));
-                Assert.False(File.Exists(temp));
+                Assert.Empty(novos());
                 s.Comandos(C("tipo", "atualizar", "url", "http://" + s.Servidor + "/api/agente/fs/pull?token=grande"));
-                Assert.Equal(grande, File.ReadAllBytes(temp));
+                Assert.Equal(grande, File.ReadAllBytes(novos().Single()));
             }
-            finally { File.Delete(temp); }
+            finally { foreach (string f in novos()) File.Delete(f); }
         }
 
         [Fact]
