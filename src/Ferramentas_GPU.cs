@@ -103,10 +103,10 @@ namespace MonitorPC {
                 si.RedirectStandardError = true;
                 using (Process p = Process.Start(si)) {
                     if (p == null) return false;
-                    string saida = p.StandardOutput.ReadToEnd();
+                    System.Threading.Tasks.Task<string> saida = p.StandardOutput.ReadToEndAsync();
                     if (!p.WaitForExit(8000)) { try { p.Kill(); } catch {} return false; }
                     if (p.ExitCode != 0) return false;
-                    versao = (saida ?? string.Empty).Trim();
+                    versao = (saida.Result ?? string.Empty).Trim();
                     return true;
                 }
             } catch {

@@ -104,7 +104,7 @@ namespace MonitorPC
                 int n2 = Tarefa.Executar(setup, "/configure \"" + cfg + "\"", false);
                 Tarefa.Progresso = 100;
 
-                bool ok = n2 == 0 && Instalado();
+                bool ok = n2 == 0 && Instalado(bits32);
                 Tarefa.Log(string.Empty);
                 Tarefa.Log(ok ? "Office instalado." : "A instalação do Office não terminou bem (código " + n2 + ").");
                 if (ok)
@@ -145,10 +145,11 @@ namespace MonitorPC
             return x.ToString();
         }
 
-        // A ODT instala em %ProgramFiles%\Microsoft Office\root.
-        private static bool Instalado()
+        // A ODT instala em %ProgramFiles%\Microsoft Office\root (o de 32 bits no Windows de 64, em %ProgramFiles(x86)%).
+        private static bool Instalado(bool bits32)
         {
-            string pf = Environment.GetEnvironmentVariable("ProgramFiles") ?? "C:\\Program Files";
+            string pf = Environment.GetEnvironmentVariable(bits32 ? "ProgramFiles(x86)" : "ProgramW6432")
+                ?? Environment.GetEnvironmentVariable("ProgramFiles") ?? "C:\\Program Files";
             string raiz = Path.Combine(Path.Combine(pf, "Microsoft Office"), "root");
             return Directory.Exists(raiz);
         }

@@ -25,20 +25,22 @@ namespace PCVitalis.Tests
             typeof(Winget).GetField("_quando", privado).SetValue(null, DateTime.MinValue);
         }
 
-        static object InstalarOffice(bool comWinget, string programFiles)
+        static object InstalarOffice(string winget, string programFiles, string programFilesX86 = null)
         {
             string path = Environment.GetEnvironmentVariable("PATH"), pf = Environment.GetEnvironmentVariable("ProgramFiles");
             try
             {
-                if (comWinget) Environment.SetEnvironmentVariable("PATH", Path.Combine(Ambiente.Pasta, "winget") + Path.PathSeparator + path);
+                if (winget != null) Environment.SetEnvironmentVariable("PATH", winget + Path.PathSeparator + path);
                 Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
+                Environment.SetEnvironmentVariable("ProgramFiles(x86)", programFilesX86);
                 ZerarWinget();
-                return Ambiente.Ferramenta("/api/office/instalar", "{\"id\":\"home2024\",\"idioma\":\"pt-br\"}");
+                return Ambiente.Ferramenta("/api/office/instalar", "{\"id\":\"home2024\",\"idioma\":\"pt-br\",\"bits32\":" + (programFilesX86 != null ? "true" : "false") + "}");
             }
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("ProgramFiles", pf);
+                Environment.SetEnvironmentVariable("ProgramFiles(x86)", null);
                 ZerarWinget();
             }
         }
@@ -78,8 +80,8 @@ namespace PCVitalis.Tests
         [Fact]
         public void Office_instala_pelo_winget_e_apaga_a_pasta_de_trabalho()
         {
-            string pf = Ambiente.Temp("pf");
-            object t = InstalarOffice(true, pf);
+            string pf = Ambiente.Temp("pf"), winget = Path.Combine(Ambiente.Pasta, "winget");
+            object t = InstalarOffice(winget, pf);
             string linhas = Ambiente.Linhas(t);
             Assert.Contains("Office instalado.", linhas);
             Assert.True(Ok(t));
@@ -87,13 +89,23 @@ namespace PCVitalis.Tests
             string tmp = Regex.Match(linhas, "--location \"([^\"]*mpc_office_[^\"]*)\"").Groups[1].Value;
             Assert.NotEqual("", tmp);
             Assert.False(Directory.Exists(tmp));
+
+            string pf86 = Ambiente.Temp("pf86");
+            Assert.True(Ok(InstalarOffice(winget, Ambiente.Temp("pf"), pf86)));
+            Assert.True(Directory.Exists(Path.Combine(pf86, "Microsoft Office", "root")));
         }
 
         [Fact]
         public void Office_sem_winget_nao_instala()
         {
-            object t = InstalarOffice(false, Ambiente.Temp("pf"));
+            object t = InstalarOffice(null, Ambiente.Temp("pf"));
             Assert.False(Ok(t));
+            Assert.Contains("não está disponível", Js.S(Ambiente.Resultado(t), "resumo"));
+
+            string preso = Ambiente.Temp("winget");
+            File.WriteAllText(Path.Combine(preso, "winget.exe"), "#!/bin/sh\nexec sleep 100\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(preso, "winget.exe") + "\"").WaitForExit();
+            t = InstalarOffice(preso, Ambiente.Temp("pf"));
             Assert.Contains("não está disponível", Js.S(Ambiente.Resultado(t), "resumo"));
         }
 
