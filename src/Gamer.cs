@@ -38,16 +38,17 @@ namespace MonitorPC
             // o backup que já existe é o estado original: fica; só entram valores que ele ainda não tem
             List<string> linhas = new List<string>();
             HashSet<string> alvos = new HashSet<string>();
+            bool lida = true;
             try
             {
                 if (File.Exists(ArqBackup))
                     foreach (string l in File.ReadAllLines(ArqBackup))
                         if (l.Trim().Length > 0) { linhas.Add(l); alvos.Add(Alvo(l)); }
             }
-            catch { }
+            catch (Exception ex) { Falhou("Copia para reverter", ex.Message); lida = false; }
             int novas = 0;
             foreach (string l in backup) if (alvos.Add(Alvo(l))) { linhas.Add(l); novas++; }
-            if (novas > 0)
+            if (novas > 0 && lida)
             {
                 try { File.WriteAllLines(ArqBackup, linhas.ToArray()); }
                 catch (Exception ex) { Falhou("Copia para reverter", ex.Message); }
@@ -73,7 +74,12 @@ namespace MonitorPC
             lock (_falhas) _falhas.Clear();
             string[] linhas;
             try { linhas = File.Exists(ArqBackup) ? File.ReadAllLines(ArqBackup) : new string[0]; }
-            catch { linhas = new string[0]; }
+            catch (Exception ex)
+            {
+                Tarefa.Log("Nao consegui ler a copia para reverter: " + ex.Message);
+                Tarefa.Resultado = J.Obj(J.PS("tipo", "gamer_reverter"), J.PB("ok", false), J.PS("resumo", "Nao consegui ler a copia para reverter: " + ex.Message));
+                return;
+            }
             if (linhas.Length == 0)
             {
                 Tarefa.Log("Nada a desfazer: o Modo Gamer nao foi aplicado nesta maquina.");
@@ -81,6 +87,7 @@ namespace MonitorPC
                 return;
             }
             int desfeitos = 0;
+            List<string> ficam = new List<string>();
             foreach (string linha in linhas)
             {
                 string[] c = linha.Split('\t');
@@ -92,7 +99,7 @@ namespace MonitorPC
                         uint id = Convert.ToUInt32(c[1], 16);
                         bool tinha = c[2].Length > 0;
                         if (Nvapi.Pronto() && Nvapi.Restaurar(id, tinha, tinha ? uint.Parse(c[2]) : 0)) desfeitos++;
-                        else Falhou("Driver NVIDIA " + c[1], "nao consegui restaurar (" + Nvapi.UltimoErro + ")");
+                        else { Falhou("Driver NVIDIA " + c[1], "nao consegui restaurar (" + Nvapi.UltimoErro + ")"); ficam.Add(linha); }
                         continue;
                     }
                     string[] alvo = c[1].Split('|');
@@ -100,7 +107,7 @@ namespace MonitorPC
                     RegistryKey raiz = alvo[0] == "HKLM" ? Registry.LocalMachine : Registry.CurrentUser;
                     using (RegistryKey k = raiz.CreateSubKey(alvo[1]))
                     {
-                        if (k == null) { Falhou(alvo[1], "chave nao encontrada"); continue; }
+                        if (k == null) { Falhou(alvo[1], "chave nao encontrada"); ficam.Add(linha); continue; }
                         if (c[2].Length == 0) k.DeleteValue(alvo[2], false);
                         else if (c[0] == "regtxt") k.SetValue(alvo[2], c[2], RegistryValueKind.String);
                         else
@@ -112,9 +119,10 @@ namespace MonitorPC
                     }
                     desfeitos++;
                 }
-                catch (Exception ex) { Falhou(c[1], ex.Message); }
+                catch (Exception ex) { Falhou(c[1], ex.Message); ficam.Add(linha); }
             }
-            try { File.Delete(ArqBackup); } catch { }
+            // o que nao voltou fica na copia, para tentar de novo
+            try { if (ficam.Count == 0) File.Delete(ArqBackup); else File.WriteAllLines(ArqBackup, ficam.ToArray()); } catch { }
             int falhas;
             lock (_falhas) falhas = _falhas.Count;
             string resumo = desfeitos + " ajuste(s) voltaram ao que eram antes do Modo Gamer.";

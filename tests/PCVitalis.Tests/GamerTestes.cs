@@ -84,8 +84,13 @@ namespace PCVitalis.Tests
                 var r = Ambiente.Resultado(Ambiente.Ferramenta("/api/gamer/aplicar", "{}"));
                 Assert.False(Js.B(r, "ok"));
                 Assert.Contains((object[])r["falhas"], f => Js.S(f, "motivo").Contains("nvapi64.dll"));
+
+                File.WriteAllText(Backup, "nvdrs\t1057EB71\t5\nregtxt\tHKCU|Software\\PCVTeste|Valor\tantigo\n");
+                r = Ambiente.Resultado(Ambiente.Ferramenta("/api/gamer/reverter", "{}"));
+                Assert.Equal("1", Js.S(r, "desfeitos"));
+                Assert.Equal("nvdrs\t1057EB71\t5", File.ReadAllText(Backup).Trim());
             }
-            finally { Environment.SetEnvironmentVariable("WMI_DADOS", orig); }
+            finally { Environment.SetEnvironmentVariable("WMI_DADOS", orig); File.Delete(Backup); }
         }
 
         [Fact]
