@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Threading;
 
 namespace MonitorPC
 {
@@ -19,29 +21,49 @@ namespace MonitorPC
         {
             saida = string.Empty;
             erro = null;
+            // o runas só dispara o cmd e já sai: a saída e o código do comando voltam por dois arquivos
+            string arq = Path.Combine(Path.GetTempPath(), "pcv_deelevar_" + Guid.NewGuid().ToString("N"));
             try
             {
+                string linha = "cmd.exe /v:on /c (" + comando + ") >\"" + arq + ".txt\" 2>&1 & >\"" + arq + ".rc\" echo !errorlevel!";
                 ProcessStartInfo si = new ProcessStartInfo("runas.exe",
-                    "/trustlevel:0x20000 \"cmd.exe /c " + comando.Replace("\"", "\\\"") + "\"");
+                    "/trustlevel:0x20000 \"" + linha.Replace("\"", "\\\"") + "\"");
                 si.UseShellExecute = false;
                 si.CreateNoWindow = true;
                 si.RedirectStandardOutput = true;
                 si.RedirectStandardError = true;
+                DateTime limite = DateTime.Now.AddMilliseconds(timeoutMs);
                 using (Process p = Process.Start(si))
                 {
                     if (p == null) { erro = "nao iniciou"; return -1; }
                     System.Threading.Tasks.Task<string> so = p.StandardOutput.ReadToEndAsync(), se = p.StandardError.ReadToEndAsync();
                     if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } erro = "tempo esgotado"; return -1; }
-                    saida = so.Result;
-                    erro = se.Result;
-                    return p.ExitCode;
+                    if (p.ExitCode != 0) { erro = (so.Result + se.Result).Trim(); return -1; }
                 }
+                int codigo;
+                while (!File.Exists(arq + ".rc") || !int.TryParse(Ler(arq + ".rc"), out codigo))
+                {
+                    if (DateTime.Now > limite) { erro = "tempo esgotado"; return -1; }
+                    Thread.Sleep(100);
+                }
+                saida = Ler(arq + ".txt");
+                return codigo;
             }
             catch (Exception ex)
             {
                 erro = ex.Message;
                 return -1;
             }
+            finally
+            {
+                try { File.Delete(arq + ".txt"); File.Delete(arq + ".rc"); } catch { }
+            }
+        }
+
+        static string Ler(string arquivo)
+        {
+            try { return File.ReadAllText(arquivo).Trim(); }
+            catch (IOException) { return null; }
         }
     }
 }
