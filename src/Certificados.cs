@@ -72,7 +72,7 @@ static class Certificados {
 		if (gravados == 0) {
 			return "Nao foi possivel gravar no Windows" + (falhas.Count > 0 ? " (" + falhas[0] + ")" : ".");
 		}
-		return null;
+		return falhas.Count > 0 ? "Nao foi possivel gravar no Windows: " + string.Join("; ", falhas.ToArray()) : null;
 	}
 
 	// lê o conteúdo do certificado sem instalá-lo.

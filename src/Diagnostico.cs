@@ -239,6 +239,7 @@ namespace MonitorPC {
                 p.WaitForExit();
                 int code = p.ExitCode;
                 _proc = null;
+                p.Dispose();
                 Log("(terminou com código " + code + ")");
                 return code;
             } catch (Exception e) {

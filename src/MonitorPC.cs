@@ -359,7 +359,7 @@ namespace MonitorPC
             {
                 try
                 {
-                    ProcessStartInfo psi = new ProcessStartInfo(Application.ExecutablePath, "--sem-elevar");
+                    ProcessStartInfo psi = new ProcessStartInfo(Application.ExecutablePath, "--elevado");
                     psi.UseShellExecute = true;
                     psi.Verb = "runas";
                     Process.Start(psi);

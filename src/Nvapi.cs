@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -61,6 +62,7 @@ namespace MonitorPC {
             return p == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(p, typeof(T)) as T;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static bool Pronto() {
             if (_tentou) return _pronto;
             _tentou = true;

@@ -26,6 +26,7 @@ namespace MonitorPC
         private class AppReg
         {
             public string Nome;             // como o programa se chama
+            public string Registro;         // nome em RegisteredApplications
             public string Icone;
             public bool DoUsuario;          // HKCU (instalado para o usuário) ou máquina inteira
             public Dictionary<string, string> Assoc = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -193,6 +194,7 @@ namespace MonitorPC
                                 if (cap == null) continue;
                                 AppReg a = new AppReg();
                                 a.DoUsuario = doUsuario;
+                                a.Registro = nomeReg;
                                 a.Nome = Indireto(Convert.ToString(cap.GetValue("ApplicationName")));
                                 if (string.IsNullOrEmpty(a.Nome)) a.Nome = nomeReg;
                                 a.Icone = Convert.ToString(cap.GetValue("ApplicationIcon"));
@@ -315,7 +317,7 @@ namespace MonitorPC
             foreach (AppReg a in AppsRegistrados())
                 foreach (KeyValuePair<string, string> kv in a.Assoc)
                     if (string.Equals(kv.Value, progId, StringComparison.OrdinalIgnoreCase))
-                        return a.Nome;
+                        return a.Registro;
             return string.Empty;
         }
 

@@ -36,6 +36,7 @@ namespace MonitorPC
                 bool rodando = ps.Length > 0 || (_filho != null && !_filho.HasExited);
                 foreach (Process p in ps) p.Dispose();
                 if (rodando || !File.Exists(Gerenciado.ExeInstalado)) return;
+                if (_filho != null) { _filho.Dispose(); _filho = null; }
                 _filho = Process.Start(new ProcessStartInfo(Gerenciado.ExeInstalado) { UseShellExecute = false, WorkingDirectory = Gerenciado.PastaInstal });
             }
             catch { }

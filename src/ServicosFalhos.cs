@@ -575,7 +575,6 @@ namespace MonitorPC
             string reg = @"SYSTEM\CurrentControlSet\Services\" + c.Interno;
             try
             {
-                File.AppendAllText(ArqMexidos, c.Interno + "\t" + acao + "\t" + c.Start + "\t" + (c.Atrasado ? "1" : "0") + Environment.NewLine);
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(reg, true))
                 {
                     if (k == null) { Fim(false, "Não consegui abrir o cadastro de " + c.Interno + "."); return; }
@@ -591,6 +590,7 @@ namespace MonitorPC
             Cadastro dep = Ler(c.Interno);
             bool ok = dep != null && dep.Start == start && (!atrasado || dep.Atrasado);
             if (!ok) { Fim(false, "Gravei, mas ao reler " + c.Interno + " continua como estava. Nada mudou."); return; }
+            File.AppendAllText(ArqMexidos, c.Interno + "\t" + acao + "\t" + c.Start + "\t" + (c.Atrasado ? "1" : "0") + Environment.NewLine);
             Tarefa.Log(acao == "desativar" ? "Desativado (conferido): " + c.Interno : "Início atrasado (conferido): " + c.Interno);
             ReLer();
             Fim(true, acao == "desativar"

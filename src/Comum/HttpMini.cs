@@ -24,7 +24,7 @@ namespace Comum
         {
             WebException we = ex as WebException;
             if (we != null && we.Response is HttpWebResponse)
-                return "HTTP " + (int)((HttpWebResponse)we.Response).StatusCode;
+                using (we.Response) return "HTTP " + (int)((HttpWebResponse)we.Response).StatusCode;
             return ex.Message;
         }
 
