@@ -41,7 +41,7 @@ namespace MonitorPC
                     if (p.ExitCode != 0) { erro = (so.Result + se.Result).Trim(); return -1; }
                 }
                 int codigo;
-                while (!File.Exists(arq + ".rc") || !int.TryParse(Ler(arq + ".rc"), out codigo))
+                while (!int.TryParse(Ler(arq + ".rc"), out codigo))
                 {
                     if (DateTime.Now > limite) { erro = "tempo esgotado"; return -1; }
                     Thread.Sleep(100);

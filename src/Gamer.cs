@@ -76,8 +76,9 @@ namespace MonitorPC
             try { linhas = File.Exists(ArqBackup) ? File.ReadAllLines(ArqBackup) : new string[0]; }
             catch (Exception ex)
             {
-                Tarefa.Log("Nao consegui ler a copia para reverter: " + ex.Message);
-                Tarefa.Resultado = J.Obj(J.PS("tipo", "gamer_reverter"), J.PB("ok", false), J.PS("resumo", "Nao consegui ler a copia para reverter: " + ex.Message));
+                string erro = "Nao consegui ler a copia para reverter: " + ex.Message;
+                Tarefa.Log(erro);
+                Tarefa.Resultado = J.Obj(J.PS("tipo", "gamer_reverter"), J.PB("ok", false), J.PS("resumo", erro));
                 return;
             }
             if (linhas.Length == 0)
