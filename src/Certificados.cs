@@ -101,15 +101,15 @@ static class Certificados {
 		foreach (var c in certs) {
 			var venc = c.NotAfter.Kind == DateTimeKind.Utc ? c.NotAfter.ToLocalTime() : c.NotAfter;
 			var comeca = c.NotBefore.Kind == DateTimeKind.Utc ? c.NotBefore.ToLocalTime() : c.NotBefore;
-			string nome;
+			string emissor;
 			try {
-				nome = c.GetNameInfo(X509NameType.SimpleName, true);
+				emissor = c.GetNameInfo(X509NameType.SimpleName, true);
 			} catch {
-				nome = string.Empty;
+				emissor = string.Empty;
 			}
 			itens.Add(J.Obj(
 				J.PS("nome", NomeAmigavel(c)),
-				J.PS("emissor", nome),
+				J.PS("emissor", emissor),
 				J.PS("de", comeca.ToString("dd/MM/yyyy")),
 				J.PS("ate", venc.ToString("dd/MM/yyyy")),
 				J.PS("ateHora", venc.ToString("HH:mm")),

@@ -96,9 +96,9 @@ namespace MonitorPC
         {
             List<string> itens = new List<string>();
 
-            Adalho(itens, "Area de Trabalho", Environment.SpecialFolder.DesktopDirectory);
-            Adalho(itens, "Documentos",       Environment.SpecialFolder.Personal);
-            Adalho(itens, "Downloads",        Baixados());
+            AdicionarAtalho(itens, "Area de Trabalho", Environment.SpecialFolder.DesktopDirectory);
+            AdicionarAtalho(itens, "Documentos",       Environment.SpecialFolder.Personal);
+            AdicionarAtalho(itens, "Downloads",        Baixados());
 
             // Unidades reais
             try
@@ -128,7 +128,7 @@ namespace MonitorPC
         }
 
         // Adiciona um atalho para a pasta se ela existir
-        static void Adalho(List<string> itens, string nome, Environment.SpecialFolder f)
+        static void AdicionarAtalho(List<string> itens, string nome, Environment.SpecialFolder f)
         {
             try
             {
@@ -143,7 +143,7 @@ namespace MonitorPC
         }
 
         // Downloads não tem SpecialFolder — monta a partir de UserProfile (padrão no Windows)
-        static void Adalho(List<string> itens, string nome, string caminho)
+        static void AdicionarAtalho(List<string> itens, string nome, string caminho)
         {
             try
             {

@@ -457,10 +457,10 @@ namespace MonitorPC {
 
         /// <summary>Apaga os atalhos antigos (MonitorPC.lnk) ao lado dos atalhos atuais.</summary>
         private static void ApagarAtalhosAntigos() {
-            string[] dirs = { CaminhoAtalho, CaminhoAtalhoDesktop };
-            foreach (string d in dirs) {
+            string[] atalhos = { CaminhoAtalho, CaminhoAtalhoDesktop };
+            foreach (string atalho in atalhos) {
                 try {
-                    string dirPath = Path.GetDirectoryName(d);
+                    string dirPath = Path.GetDirectoryName(atalho);
                     string antigo = Path.Combine(dirPath ?? string.Empty, NomeAtalhoAntigo);
                     if (File.Exists(antigo)) File.Delete(antigo);
                 } catch { }

@@ -66,9 +66,9 @@ namespace MonitorPC
                     bool janela = false;
                     try { janela = p.MainWindowHandle != IntPtr.Zero && !String.IsNullOrEmpty(p.MainWindowTitle); } catch { }
                     if (janela) { it.Janela = true; if (it.Titulo.Length == 0) it.Titulo = p.MainWindowTitle; }
-                    if (it.Caminho.Length == 0)
+                    if (it.Descricao.Length == 0)
                     {
-                        try { string desc = p.MainModule.FileVersionInfo.FileDescription; if (!String.IsNullOrEmpty(desc)) it.Caminho = desc; } catch { }
+                        try { string desc = p.MainModule.FileVersionInfo.FileDescription; if (!String.IsNullOrEmpty(desc)) it.Descricao = desc; } catch { }
                     }
                 }
                 catch { }
@@ -80,16 +80,16 @@ namespace MonitorPC
                 if (a.Janela != b.Janela) return a.Janela ? -1 : 1;
                 return b.MemMB.CompareTo(a.MemMB);
             });
-            var sb = new List<string>();
+            var itens = new List<string>();
             long total = 0;
             foreach (Item it in lista)
             {
                 total += it.MemMB;
                 bool nav = Array.IndexOf(Navegadores, it.Nome.ToLowerInvariant()) >= 0;
-                sb.Add(Jw.Obj(Jw.PS("nome", it.Nome), Jw.PS("descricao", it.Caminho), Jw.PS("titulo", it.Titulo),
+                itens.Add(Jw.Obj(Jw.PS("nome", it.Nome), Jw.PS("descricao", it.Descricao), Jw.PS("titulo", it.Titulo),
                     Jw.PN("qtd", it.Qtd), Jw.PN("memMB", it.MemMB), Jw.PB("janela", it.Janela), Jw.PB("navegador", nav)));
             }
-            return Jw.Obj(Jw.PB("ok", true), Jw.PN("totalMB", total), Jw.P("itens", Jw.Arr(sb)));
+            return Jw.Obj(Jw.PB("ok", true), Jw.PN("totalMB", total), Jw.P("itens", Jw.Arr(itens)));
         }
 
         private static bool Pula(Process p, int sessao, int meu)
@@ -114,7 +114,7 @@ namespace MonitorPC
 
         private class Item
         {
-            public string Nome = String.Empty, Caminho = String.Empty, Titulo = String.Empty;
+            public string Nome = String.Empty, Descricao = String.Empty, Titulo = String.Empty;
             public int Qtd;
             public long MemMB;
             public bool Janela;

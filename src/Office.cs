@@ -101,12 +101,12 @@ namespace MonitorPC
                 Tarefa.Log("3/3  Baixando e instalando o Office. Isso leva de 5 a 20 minutos, sem precisar clicar em nada.");
                 Tarefa.Log("Pode continuar usando as outras ferramentas enquanto isso: esta instalação roda em segundo plano.");
                 Tarefa.Progresso = -1;
-                int n2 = Tarefa.Executar(setup, "/configure \"" + cfg + "\"", false);
+                int codigo = Tarefa.Executar(setup, "/configure \"" + cfg + "\"", false);
                 Tarefa.Progresso = 100;
 
-                bool ok = n2 == 0 && Instalado(bits32);
+                bool ok = codigo == 0 && Instalado(bits32);
                 Tarefa.Log(string.Empty);
-                Tarefa.Log(ok ? "Office instalado." : "A instalação do Office não terminou bem (código " + n2 + ").");
+                Tarefa.Log(ok ? "Office instalado." : "A instalação do Office não terminou bem (código " + codigo + ").");
                 if (ok)
                     Tarefa.Log("Falta ativar: use a aba Licenças com a chave do cliente, ou entre com a conta Microsoft dele no Word.");
 

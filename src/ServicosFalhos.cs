@@ -394,11 +394,11 @@ namespace MonitorPC
             string N = nome.ToLowerInvariant();
 
             // 1) o que o próprio PCVitalis mexeu
-            string estadoAnterior;
-            if (c != null && mexidos.TryGetValue(nome, out estadoAnterior))
+            string acao;
+            if (c != null && mexidos.TryGetValue(nome, out acao))
             {
                 g.Tipo = "corrigido"; g.Nivel = "info"; g.Acao = "restaurar";
-                g.Causa = estadoAnterior == "desativar"
+                g.Causa = acao == "desativar"
                     ? "Desativado pelo PCVitalis (era resto de programa desinstalado). Os eventos antigos continuam no registro, mas não se repetem."
                     : "Colocado em início atrasado pelo PCVitalis. Os eventos antigos continuam no registro.";
                 g.Solucao = "Nada a fazer. Se quiser, limpe os registros do Windows para eles pararem de aparecer.";
@@ -587,8 +587,8 @@ namespace MonitorPC
                 Fim(false, "O Windows recusou a alteração em " + c.Interno + ": " + ex.Message);
                 return;
             }
-            Cadastro dep = Ler(c.Interno);
-            bool ok = dep != null && dep.Start == start && (!atrasado || dep.Atrasado);
+            Cadastro relido = Ler(c.Interno);
+            bool ok = relido != null && relido.Start == start && (!atrasado || relido.Atrasado);
             if (!ok) { Fim(false, "Gravei, mas ao reler " + c.Interno + " continua como estava. Nada mudou."); return; }
             File.AppendAllText(ArqMexidos, c.Interno + "\t" + acao + "\t" + c.Start + "\t" + (c.Atrasado ? "1" : "0") + Environment.NewLine);
             Tarefa.Log(acao == "desativar" ? "Desativado (conferido): " + c.Interno : "Início atrasado (conferido): " + c.Interno);
