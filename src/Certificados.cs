@@ -115,7 +115,7 @@ static class Certificados {
 				J.PS("ateHora", venc.ToString("HH:mm")),
 				J.PB("vencido", venc < DateTime.Now),
 				J.PB("aindaNao", comeca > DateTime.Now),
-				J.PN("dias", (double)(int)Math.Floor((venc - DateTime.Now).TotalDays)),
+				J.PN("dias", Math.Floor((venc - DateTime.Now).TotalDays)),
 				J.PB("comChave", c.HasPrivateKey),
 				J.PS("loja", LojaDe(c))));
 		}

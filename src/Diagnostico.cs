@@ -182,7 +182,7 @@ namespace MonitorPC {
             campos.Add(J.PB("cancelada", Cancelada));
             campos.Add(J.PN("progresso", Progresso));
             campos.Add(J.PS("erro", Erro));
-            campos.Add(J.PS("inicio", Nome == null ? (string)null : Inicio.ToString("o")));
+            campos.Add(J.PS("inicio", Nome == null ? null : Inicio.ToString("o")));
             campos.Add(J.PN("segundos", Nome == null ? (double?)null : Math.Round((Rodando ? DateTime.Now : Fim).Subtract(Inicio).TotalSeconds)));
             campos.Add(J.P("resultado", string.IsNullOrEmpty(Resultado) ? "null" : Resultado));
             campos.Add(J.P("linhas", J.Arr(l)));
@@ -206,7 +206,6 @@ namespace MonitorPC {
                 si.StandardErrorEncoding = si.StandardOutputEncoding;
                 Process p = new Process();
                 p.StartInfo = si;
-                Faixa eu = this;
                 lock (UltimaSaida) UltimaSaida.Length = 0;
                 // SFC/DISM mandam barras de progresso — compactamos para não poluir o log.
                 // A % também vai para Progresso, que a tela usa para desenhar uma barra de verdade.
@@ -222,15 +221,15 @@ namespace MonitorPC {
                         (l.TrimStart().StartsWith("[") && l.Contains("="));
                     if (mp.Success && l.Length < 90 && conclusao) {
                         int pct = int.Parse(mp.Groups[1].Value);
-                        eu.Progresso = Math.Min(100, pct);
-                        if (pct / 10 != ultimoPct / 10 || pct == 100) { if (pct == ultimoPct) return; ultimoPct = pct; eu.Log("  " + pct + "%"); }
+                        Progresso = Math.Min(100, pct);
+                        if (pct / 10 != ultimoPct / 10 || pct == 100) { if (pct == ultimoPct) return; ultimoPct = pct; Log("  " + pct + "%"); }
                         return;
                     }
-                    lock (eu.UltimaSaida) eu.UltimaSaida.AppendLine(l);
-                    eu.Log(l);
+                    lock (UltimaSaida) UltimaSaida.AppendLine(l);
+                    Log(l);
                 };
                 p.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) {
-                    if (!ocultarErros && !string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0) eu.Log(e.Data.TrimEnd());
+                    if (!ocultarErros && !string.IsNullOrEmpty(e.Data) && e.Data.Trim().Length > 0) Log(e.Data.TrimEnd());
                 };
                 p.Start();
                 _proc = p;
@@ -249,7 +248,7 @@ namespace MonitorPC {
         }
 
         static int GetOemCP() {
-            try { return System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage; } catch { return 850; }
+            try { return CultureInfo.CurrentCulture.TextInfo.OEMCodePage; } catch { return 850; }
         }
     }
 
@@ -272,7 +271,7 @@ namespace MonitorPC {
         public static int Progresso { get { return Faixa.Corrente.Progresso; } set { Faixa.Corrente.Progresso = value; } }
         /// <summary>Todas as linhas desde o Iniciar (as da exibição são só as últimas 600).</summary>
         public static string UltimaSaida {
-            get { System.Text.StringBuilder a = Faixa.Corrente.UltimaSaida; lock (a) return a.ToString(); }
+            get { StringBuilder a = Faixa.Corrente.UltimaSaida; lock (a) return a.ToString(); }
         }
 
         public static string Iniciar(string nome, string titulo, Action trabalho) { return Interativa.Iniciar(nome, titulo, trabalho); }

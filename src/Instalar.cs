@@ -218,8 +218,8 @@ namespace MonitorPC {
                 string b = baseUrl.Trim().TrimEnd('/');
                 if (b.IndexOf("://", StringComparison.Ordinal) < 0) b = "http://" + b;
                 string erro;
-                string resp = Comum.HttpMini.PostJson(b + "/api/agente/adesao",
-                    Jw.Obj(new string[] { Jw.PS("codigo", codigo) }), null, 12000, out erro);
+                string resp = HttpMini.PostJson(b + "/api/agente/adesao",
+                    Jw.Obj(Jw.PS("codigo", codigo)), null, 12000, out erro);
                 if (resp == null) continue;
                 try {
                     object j = Js.Parse(resp);
@@ -490,7 +490,7 @@ namespace MonitorPC {
                 using (RegistryKey k = Registry.LocalMachine.CreateSubKey(RegUninstall)) {
                     if (k == null) return;
                     k.SetValue("DisplayName", "PCVitalis - Suporte remoto");
-                    k.SetValue("DisplayVersion", "6.84");
+                    k.SetValue("DisplayVersion", Program.Versao);
                     k.SetValue("Publisher", "PCVitalis");
                     k.SetValue("DisplayIcon", ExeInstalado);
                     k.SetValue("InstallLocation", PastaInstal);

@@ -89,7 +89,7 @@ namespace MonitorPC
                 string[] l = File.ReadAllLines(Arq);
                 if (l.Length < 3) return;
                 double g;
-                if (double.TryParse(l[0], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out g)) _copiaGBs = g;
+                if (double.TryParse(l[0], NumberStyles.Float, CultureInfo.InvariantCulture, out g)) _copiaGBs = g;
                 _quando = l[1]; _assinatura = l[2];
             }
             catch { }
@@ -194,7 +194,7 @@ namespace MonitorPC
         private static string DataCurta(string iso)
         {
             DateTime d;
-            return DateTime.TryParse(iso, null, System.Globalization.DateTimeStyles.RoundtripKind, out d) ? d.ToString("dd/MM HH:mm") : "?";
+            return DateTime.TryParse(iso, null, DateTimeStyles.RoundtripKind, out d) ? d.ToString("dd/MM HH:mm") : "?";
         }
 
         public static string Json(List<Pente> ps)

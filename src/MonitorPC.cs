@@ -151,7 +151,7 @@ namespace MonitorPC
                 bool vivo = false;
                 foreach (Process p in lista) { try { if (!p.HasExited) { vivo = true; break; } } catch { } }
                 if (!vivo) break;
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
             var encerrados = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             var falhas = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -187,7 +187,7 @@ namespace MonitorPC
                 ThreadPool.QueueUserWorkItem(delegate (object _)
                 {
                     Thread.Sleep(1500); // dá tempo ao navegador de terminar de fechar
-                    try { int p = Program.LerPortaSalva(); if (p > 0) System.Diagnostics.Process.Start("http://127.0.0.1:" + p + "/#raiox"); } catch { }
+                    try { int p = Program.LerPortaSalva(); if (p > 0) Process.Start("http://127.0.0.1:" + p + "/#raiox"); } catch { }
                 });
             }
             return Jw.Obj(Jw.PB("ok", encerrados.Count > 0 || lista.Count == 0),
@@ -276,7 +276,7 @@ namespace MonitorPC
             {
                 int p = LerPortaSalva();
                 if (p > 0) { AbrirNavegador(p); return; }
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
             }
             try
             {
@@ -309,7 +309,7 @@ namespace MonitorPC
         [MethodImpl(MethodImplOptions.NoInlining)]
         static bool Ocioso()
         {
-            try { bool ocioso = !Estresse.Ativo && !Bancada.Ativo && (DateTime.UtcNow - Col.UltimoAcesso).TotalSeconds > 30; return ocioso; }
+            try { return !Estresse.Ativo && !Bancada.Ativo && (DateTime.UtcNow - Col.UltimoAcesso).TotalSeconds > 30; }
             catch { return false; }
         }
 
@@ -348,7 +348,7 @@ namespace MonitorPC
                 // já há um monitor rodando: só abre o painel dele
                 int p = LerPortaSalva();
                 if (p > 0) AbrirNavegador(p);
-                else System.Windows.Forms.MessageBox.Show("O PCVitalis Remoto já está em execução. Procure o ícone perto do relógio.",
+                else MessageBox.Show("O PCVitalis Remoto já está em execução. Procure o ícone perto do relógio.",
                     Nome, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
@@ -435,9 +435,7 @@ namespace MonitorPC
             if (IsAdmin) return true;
             try
             {
-                string exe = Application.ExecutablePath;
-                string args = "--elevado";
-                Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = true, Verb = "runas" });
+                Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--elevado") { UseShellExecute = true, Verb = "runas" });
                 ThreadPool.QueueUserWorkItem(delegate (object _) { Thread.Sleep(1500); try { Application.Exit(); } catch { } try { Environment.Exit(0); } catch { } });
                 return true;
             }
@@ -532,7 +530,7 @@ namespace MonitorPC
             try { _tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
             catch { _tray.Icon = SystemIcons.Application; }
             if (_tray.Icon == null) _tray.Icon = SystemIcons.Application;
-            _tray.Text = "PCVitalis Remoto - painel em http://127.0.0.1:" + Port;
+            _tray.Text = Nome + " - painel em http://127.0.0.1:" + Port;
             _tray.Visible = true;
 
             ContextMenuStrip menu = new ContextMenuStrip();
@@ -549,7 +547,7 @@ namespace MonitorPC
             _tray.DoubleClick += delegate (object s, EventArgs e) { AbrirNavegador(Port); };
 
             string estado = IsAdmin ? "Rodando em segundo plano. Clique aqui para abrir o painel." : "Rodando SEM administrador: vários sensores ficam indisponíveis.";
-            _tray.ShowBalloonTip(4000, "PCVitalis Remoto 6.84", estado, ToolTipIcon.Info);
+            _tray.ShowBalloonTip(4000, Nome + " " + Versao, estado, ToolTipIcon.Info);
         }
     }
     internal class Achado

@@ -47,8 +47,7 @@ namespace MonitorPC
 
             if (!Winget.Conferir())
             {
-                Falhou("O Windows Package Manager (winget) não está disponível nesta máquina - nada foi instalado. " +
-                    "A instalação do Office não foi iniciada.");
+                Falhou(Winget.Ausente + " A instalação do Office não foi iniciada.");
                 return;
             }
 

@@ -349,7 +349,7 @@ namespace MonitorPC
                 g.Primeiro = f.Primeiro;
                 g.Ocasioes = ContarOcasioes(new List<DateTime>(f.Horas));
                 g.Derrubou.AddRange(f.Derrubou);
-                g.Ids.AddRange(System.Linq.Enumerable.OrderBy(f.Ids, delegate(long x) { return x; }));
+                g.Ids.AddRange(f.Ids.OrderBy(x => x));
 
                 string interno;
                 nomes.TryGetValue(f.Nome, out interno);
@@ -527,7 +527,7 @@ namespace MonitorPC
         static string Ids(Falha f)
         {
             List<string> l = new List<string>();
-            foreach (long id in System.Linq.Enumerable.OrderBy(f.Ids, delegate(long x) { return x; }))
+            foreach (long id in f.Ids.OrderBy(x => x))
             {
                 switch (id)
                 {
@@ -541,7 +541,7 @@ namespace MonitorPC
                     case 7038: l.Add("logon recusado"); break;
                 }
             }
-            return string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(l)));
+            return string.Join(", ", l.Distinct().ToArray());
         }
 
         // ----------------------------------------------------------------- ação: mexer
@@ -578,8 +578,8 @@ namespace MonitorPC
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(reg, true))
                 {
                     if (k == null) { Fim(false, "Não consegui abrir o cadastro de " + c.Interno + "."); return; }
-                    k.SetValue("Start", start, Microsoft.Win32.RegistryValueKind.DWord);
-                    if (atrasado) k.SetValue("DelayedAutostart", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    k.SetValue("Start", start, RegistryValueKind.DWord);
+                    if (atrasado) k.SetValue("DelayedAutostart", 1, RegistryValueKind.DWord);
                 }
             }
             catch (Exception ex)
@@ -622,8 +622,8 @@ namespace MonitorPC
                 {
                     if (k == null) { Fim(false, "O serviço " + p[0] + " não existe mais."); return; }
                     int st;
-                    if (int.TryParse(p[2], out st) && st >= 0) k.SetValue("Start", st, Microsoft.Win32.RegistryValueKind.DWord);
-                    if (p[3] == "1") k.SetValue("DelayedAutostart", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    if (int.TryParse(p[2], out st) && st >= 0) k.SetValue("Start", st, RegistryValueKind.DWord);
+                    if (p[3] == "1") k.SetValue("DelayedAutostart", 1, RegistryValueKind.DWord);
                     else k.DeleteValue("DelayedAutostart", false);
                 }
                 File.WriteAllLines(ArqMexidos, sobra.ToArray());
