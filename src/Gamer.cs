@@ -73,18 +73,13 @@ namespace MonitorPC
         {
             lock (_falhas) _falhas.Clear();
             string[] linhas;
+            string vazio = "Nada a desfazer: o Modo Gamer nao foi aplicado nesta maquina.";
             try { linhas = File.Exists(ArqBackup) ? File.ReadAllLines(ArqBackup) : new string[0]; }
-            catch (Exception ex)
-            {
-                string erro = "Nao consegui ler a copia para reverter: " + ex.Message;
-                Tarefa.Log(erro);
-                Tarefa.Resultado = J.Obj(J.PS("tipo", "gamer_reverter"), J.PB("ok", false), J.PS("resumo", erro));
-                return;
-            }
+            catch (Exception ex) { linhas = new string[0]; vazio = "Nao consegui ler a copia para reverter: " + ex.Message; }
             if (linhas.Length == 0)
             {
-                Tarefa.Log("Nada a desfazer: o Modo Gamer nao foi aplicado nesta maquina.");
-                Tarefa.Resultado = J.Obj(J.PS("tipo", "gamer_reverter"), J.PB("ok", false), J.PS("resumo", "Nada a desfazer: o Modo Gamer nao foi aplicado nesta maquina."));
+                Tarefa.Log(vazio);
+                Tarefa.Resultado = J.Obj(J.PS("tipo", "gamer_reverter"), J.PB("ok", false), J.PS("resumo", vazio));
                 return;
             }
             int desfeitos = 0;
